@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using DalnoVan.Logging;
+using DalnoVan.Logging.EventLogging;
 using DalnoVan.WebService.BAService;
 using DalnoVan.Diagnostics.Interfaces;
 using DalnoVan.Diagnostics;
@@ -428,7 +429,7 @@ namespace DalnoVan.Service.Communication
             DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Activities, new object[] { userName, HiddenPassword, computer, "ref out error" }, "");
             bool sucess = false;
 
-            BAWebService2 service = new BAWebService2();
+            BAWebService2 service = new BAWebService2(serverUrl);
             UsernameToken token = CreateToken(userName, password);
             ConfigureService(service, token);
 

@@ -1,0 +1,4 @@
+namespace DalnoVan.Known.Objects.Framework
+{
+    public delegate void Action();
+}

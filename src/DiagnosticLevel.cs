@@ -1,0 +1,9 @@
+namespace DalnoVan.Diagnostics.Interfaces
+{
+    public enum DiagnosticLevel
+    {
+        Activities,
+        Error,
+        Fatal
+    }
+}

@@ -1,0 +1,8 @@
+namespace DalnoVan.Logging.EventLogging
+{
+    public enum LogAction
+    {
+        CommunicationWithServer,
+        EMail
+    }
+}

@@ -1,0 +1,8 @@
+namespace DalnoVan.Logging.EventLogging
+{
+    public enum LogType
+    {
+        NetworkLog,
+        EMail
+    }
+}
