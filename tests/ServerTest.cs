@@ -67,6 +67,10 @@ namespace DalnoVan.Service.Communication.Tests
         public void Dispose()
         {
             servers.ForEach(s => s.Dispose());
+            if (Directory.Exists(storage))
+            {
+                Directory.Delete(storage, true);
+            }
         }
     }
 }
