@@ -59,6 +59,8 @@ namespace DalnoVan.Service.Communication
         {
             try
             {
+                if (service != null)
+                    service.Dispose();
                 service = new BAWebService2(serverUrl);
                 service.InitResponseTracking(logsFolder, trackResponses);
                 RefreshService(true);
@@ -101,7 +103,7 @@ namespace DalnoVan.Service.Communication
         private string GetProxyUri(WebProxy proxy)
         {
             string proxyUri = null;
-            if (proxy.Address != null)
+            if (proxy != null && proxy.Address != null)
                 proxyUri = proxy.Address.AbsoluteUri;
             return proxyUri;
         }
@@ -221,7 +223,7 @@ namespace DalnoVan.Service.Communication
                 long time = Environment.TickCount;
                 reqSz += Service.ResponseSoapContext.Envelope.OuterXml.Length;
 
-                bandWidth += reqSz / (float)(time - time2);
+                bandWidth += reqSz / (float)Math.Max(1, time - time2);
             }
 
             return bandWidth / 10;
@@ -349,7 +351,7 @@ namespace DalnoVan.Service.Communication
             Attachment att = service.ResponseSoapContext.Attachments[sTag];
             byte[] buffer = new byte[att.Stream.Length];
             att.Stream.Read(buffer, 0, (int)att.Stream.Length);
-            service.RequestSoapContext.Remove(sTag);
+            service.ResponseSoapContext.Attachments.Remove(sTag);
             return buffer;
         }
         #region Sign in

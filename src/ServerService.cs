@@ -47,6 +47,10 @@ namespace DalnoVan.Service.Communication
                 {
                     webServiceUrl = newWebServiceUrl;
                     ServerService.instance.version = null;
+                    if (ServerService.instance.service != null)
+                    {
+                        ServerService.instance.service.Dispose();
+                    }
                     ServerService.instance.service = GetWebServiceInstance();
                 }
             }
@@ -74,8 +78,9 @@ namespace DalnoVan.Service.Communication
                 webService.RequestSoapContext.Security.Tokens.Add(Token);
                 webService.RequestSoapContext.Security.Elements.Add(new MessageSignature(Token));
             }
-            catch
+            catch (Exception ex)
             {
+                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Fatal, new Object[0], ex);
                 webService = null;
             }
 

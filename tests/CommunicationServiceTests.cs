@@ -113,7 +113,7 @@ namespace DalnoVan.Service.Communication.Tests
             CommunicationService.GetServerFileLocation();
 
             Assert.Equal(new byte[] { 7, 8 }, CommunicationService.Instance.GetDIMEAttachemntFromBatchFile(tag));
-            Assert.Empty(CommunicationService.Service.RequestSoapContext.Attachments);
+            Assert.False(CommunicationService.Service.ResponseSoapContext.Attachments.Contains(tag.ToString()));
             Guid missing = Guid.NewGuid();
             Exception exception = Assert.Throws<Exception>(() => CommunicationService.Instance.GetDIMEAttachemntFromBatchFile(missing));
             Assert.Contains(missing.ToString(), exception.Message);

@@ -28,17 +28,6 @@ namespace Microsoft.Web.Services2
         {
             get { return envelope; }
         }
-
-        /// <summary>
-        /// Drops the attachment with that id, if there is one.
-        /// </summary>
-        public void Remove(string id)
-        {
-            if (attachments.Contains(id))
-            {
-                attachments.Remove(attachments[id]);
-            }
-        }
     }
 
     public class SoapEnvelope : XmlDocument
