@@ -358,7 +358,7 @@ namespace DalnoVan.Service.Communication
 
         internal static UsernameToken CreateToken(string userName, string password)
         {
-            return new UsernameToken(userName, password, PasswordOption.SendPlainText);
+            return new UsernameToken(userName, password, PasswordOption.SendHashed);
         }
 
         /// <summary>

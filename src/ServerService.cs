@@ -66,7 +66,7 @@ namespace DalnoVan.Service.Communication
             {
                 webService = new BAWebService2(webServiceUrl);
 
-                UsernameToken Token = new UsernameToken("Installer", "SERVICE_PASSWORD_PLACEHOLDER", PasswordOption.SendPlainText);
+                UsernameToken Token = new UsernameToken("Installer", "SERVICE_PASSWORD_PLACEHOLDER", PasswordOption.SendHashed);
 
                 // Clears both lists so the token and its signature stay paired, one each.
                 if (webService.RequestSoapContext.Security.Tokens.Count > 0)

@@ -32,6 +32,7 @@ namespace DalnoVan.Service.Communication.Tests
             Exception exception;
             Assert.True(CommunicationService.TrySignIn("alice", "secret", out exception));
             Assert.Null(exception);
+            Assert.DoesNotContain("secret", server.LastRequest);
             Assert.False(CommunicationService.TrySignIn("alice", "wrong", out exception));
             Assert.NotNull(exception);
         }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -22,6 +23,7 @@ namespace BAWebService2Server
 
         private const string ServiceNamespace = "http://tempuri.org/BAWebService2/";
         private const string SecurityNamespace = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
+        private const string UtilityNamespace = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
         private const string AttachmentsNamespace = "http://tempuri.org/Attachments/";
 
         private readonly HttpListener listener = new HttpListener();
@@ -31,6 +33,7 @@ namespace BAWebService2Server
         private readonly Dictionary<string, List<string>> computers = new Dictionary<string, List<string>>();
         private readonly Dictionary<string, byte[]> attachments = new Dictionary<string, byte[]>();
         private readonly List<string> journal = new List<string>();
+        private string lastRequest;
 
         #endregion
 
@@ -76,6 +79,14 @@ namespace BAWebService2Server
         }
 
         /// <summary>
+        /// The envelope of the last call received.
+        /// </summary>
+        public string LastRequest
+        {
+            get { return lastRequest; }
+        }
+
+        /// <summary>
         /// The attachments received, by id.
         /// </summary>
         public byte[] GetAttachment(string id)
@@ -115,7 +126,8 @@ namespace BAWebService2Server
             MemoryStream request = new MemoryStream();
             context.Request.InputStream.CopyTo(request);
             XmlDocument envelope = new XmlDocument();
-            envelope.LoadXml(Encoding.UTF8.GetString(request.ToArray()));
+            lastRequest = Encoding.UTF8.GetString(request.ToArray());
+            envelope.LoadXml(lastRequest);
             string action = (context.Request.Headers["SOAPAction"] ?? string.Empty).Trim('"');
             string method = action.Substring(action.LastIndexOf('/') + 1);
             XmlElement call = (XmlElement)envelope.GetElementsByTagName(method, ServiceNamespace)[0];
@@ -133,7 +145,7 @@ namespace BAWebService2Server
                 }
                 string password;
                 if (version >= new Version(4, 0) && (caller == null || !passwords.TryGetValue(caller, out password)
-                    || password != token["Password", SecurityNamespace].InnerText))
+                    || !Authenticates(token, password)))
                 {
                     throw new SecurityException("The security token could not be authenticated.");
                 }
@@ -250,6 +262,24 @@ namespace BAWebService2Server
                     }
                 default:
                     throw new InvalidOperationException("Server did not recognize the value of HTTP Header SOAPAction: " + method + ".");
+            }
+        }
+
+        /// <summary>
+        /// Checks the token's password, sent plain or as a digest: Base64(SHA-1(nonce + created + password)).
+        /// </summary>
+        private static bool Authenticates(XmlElement token, string password)
+        {
+            XmlElement sent = token["Password", SecurityNamespace];
+            if (!sent.GetAttribute("Type").EndsWith("#PasswordDigest"))
+            {
+                return sent.InnerText == password;
+            }
+            byte[] nonce = Convert.FromBase64String(token["Nonce", SecurityNamespace].InnerText);
+            byte[] text = Encoding.UTF8.GetBytes(token["Created", UtilityNamespace].InnerText + password);
+            using (SHA1 sha1 = SHA1.Create())
+            {
+                return sent.InnerText == Convert.ToBase64String(sha1.ComputeHash(nonce.Concat(text).ToArray()));
             }
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for WSE 2.0's WS-Security classes, which no package registry serves. The
-// UsernameToken travels in plain text; MessageSignature only names its token and signs nothing.
+// UsernameToken travels as its password option says; MessageSignature only names its token and
+// signs nothing.
 using System.Collections.Generic;
 using Microsoft.Web.Services2.Security.Tokens;
 using Microsoft.Web.Services2.Security.Utility;
@@ -46,18 +47,21 @@ namespace Microsoft.Web.Services2.Security.Tokens
 {
     public enum PasswordOption
     {
-        SendPlainText
+        SendPlainText,
+        SendHashed
     }
 
     public class UsernameToken
     {
         private readonly string username;
         private readonly string password;
+        private readonly PasswordOption passwordOption;
 
         public UsernameToken(string username, string password, PasswordOption passwordOption)
         {
             this.username = username;
             this.password = password;
+            this.passwordOption = passwordOption;
         }
 
         public string Username
@@ -68,6 +72,11 @@ namespace Microsoft.Web.Services2.Security.Tokens
         public string Password
         {
             get { return password; }
+        }
+
+        public PasswordOption PasswordOption
+        {
+            get { return passwordOption; }
         }
     }
 }

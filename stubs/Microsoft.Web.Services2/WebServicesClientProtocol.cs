@@ -3,6 +3,9 @@
 // envelope, with its attachments, in ResponseSoapContext.
 using System;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web.Services.Protocols;
 using System.Xml;
 using Microsoft.Web.Services2.Attachments;
@@ -17,6 +20,8 @@ namespace Microsoft.Web.Services2
     public class WebServicesClientProtocol : SoapHttpClientProtocol
     {
         public const string SecurityNamespace = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
+        public const string UtilityNamespace = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
+        public const string PasswordDigestType = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordDigest";
         public const string AttachmentsNamespace = "http://tempuri.org/Attachments/";
 
         private readonly SoapContext requestSoapContext = new SoapContext();
@@ -47,7 +52,22 @@ namespace Microsoft.Web.Services2
                 {
                     XmlElement tokenElement = AppendElement(security, "wsse:UsernameToken", SecurityNamespace, null);
                     AppendElement(tokenElement, "wsse:Username", SecurityNamespace, token.Username);
-                    AppendElement(tokenElement, "wsse:Password", SecurityNamespace, token.Password);
+                    if (token.PasswordOption == PasswordOption.SendPlainText)
+                    {
+                        AppendElement(tokenElement, "wsse:Password", SecurityNamespace, token.Password);
+                        continue;
+                    }
+                    // SendHashed: the password travels as Base64(SHA-1(nonce + created + password)).
+                    byte[] nonce = new byte[16];
+                    RandomNumberGenerator.Create().GetBytes(nonce);
+                    string created = DateTime.UtcNow.ToString("s") + "Z";
+                    using (SHA1 sha1 = SHA1.Create())
+                    {
+                        byte[] digest = sha1.ComputeHash(nonce.Concat(Encoding.UTF8.GetBytes(created + token.Password)).ToArray());
+                        AppendElement(tokenElement, "wsse:Password", SecurityNamespace, Convert.ToBase64String(digest)).SetAttribute("Type", PasswordDigestType);
+                    }
+                    AppendElement(tokenElement, "wsse:Nonce", SecurityNamespace, Convert.ToBase64String(nonce));
+                    AppendElement(tokenElement, "wsu:Created", UtilityNamespace, created);
                 }
                 message.Headers.Add(new SoapUnknownHeader { Element = security });
             }
