@@ -217,13 +217,13 @@ namespace DalnoVan.Service.Communication
 
             for (int i = 0; i < 10; i++)
             {
-                long time2 = Environment.TickCount;
+                long startTime = Environment.TickCount;
 
-                long reqSz = Service.GetRequestSize(new byte[30000]);
-                long time = Environment.TickCount;
-                reqSz += Service.ResponseSoapContext.Envelope.OuterXml.Length;
+                long requestSize = Service.GetRequestSize(new byte[30000]);
+                long endTime = Environment.TickCount;
+                requestSize += Service.ResponseSoapContext.Envelope.OuterXml.Length;
 
-                bandWidth += reqSz / (float)Math.Max(1, time - time2);
+                bandWidth += requestSize / (float)Math.Max(1, endTime - startTime);
             }
 
             return bandWidth / 10;
@@ -306,10 +306,10 @@ namespace DalnoVan.Service.Communication
         public void CreateDIMEAttachemntForBatchFile(string currentPath, FileBlock checksumblock, FileBlock sourceBlock, AttachmentCollection atts)
         {
             // Create a memory stream as attachment stream
-            System.IO.MemoryStream attachmentStreamChecksuMemoryStream = new System.IO.MemoryStream();
-            attachmentStreamChecksuMemoryStream.Write(checksumblock.Data, 0, (int)checksumblock.Data.Length);
-            string checksumfileName = currentPath + "\\" + checksumblock.fullName;
-            Attachment fileAttachmentChecksum = new Attachment(HashString(checksumfileName), ".cs", attachmentStreamChecksuMemoryStream);
+            System.IO.MemoryStream attachmentStreamChecksum = new System.IO.MemoryStream();
+            attachmentStreamChecksum.Write(checksumblock.Data, 0, (int)checksumblock.Data.Length);
+            string checksumFileName = currentPath + "\\" + checksumblock.fullName;
+            Attachment fileAttachmentChecksum = new Attachment(HashString(checksumFileName), ".cs", attachmentStreamChecksum);
 
             try
             {
@@ -389,7 +389,7 @@ namespace DalnoVan.Service.Communication
         public static bool TrySignIn(string userName, string password, bool logFail, out Exception exception, DalnoVan.Diagnostics.Interfaces.DiagnosticsService dia)
         {
             exception = null;
-            bool sucess;
+            bool success;
 
             BAWebService2 service = new BAWebService2(serverUrl);
 
@@ -399,7 +399,7 @@ namespace DalnoVan.Service.Communication
             try
 
             {
-                sucess = service.CheckServer(Application.ProductVersion);
+                success = service.CheckServer(Application.ProductVersion);
             }
             catch (Exception ex)
             {
@@ -413,10 +413,10 @@ namespace DalnoVan.Service.Communication
 
                 if (logFail)
                     EventLogWriter.WriteError(ResourceStrings.GetString("SIGN_IN_FAILED"), ex, LogAction.CommunicationWithServer, LogType.NetworkLog);
-                sucess = false;
+                success = false;
             }
 
-            return sucess;
+            return success;
         }
 
         /// <summary>
@@ -429,7 +429,7 @@ namespace DalnoVan.Service.Communication
         public static bool TryRegisterComputer(string userName, string password, string computer, ref string error)
         {
             DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Activities, new object[] { userName, HiddenPassword, computer, "ref out error" }, "");
-            bool sucess = false;
+            bool success = false;
 
             BAWebService2 service = new BAWebService2(serverUrl);
             UsernameToken token = CreateToken(userName, password);
@@ -437,17 +437,17 @@ namespace DalnoVan.Service.Communication
 
             try
             {
-                int sucessReg = service.AddComputer(computer);
+                int registrationResult = service.AddComputer(computer);
 
-                switch (sucessReg)
+                switch (registrationResult)
                 {
                     case 0:
                         error = MessageFormat.DoFormat(ResourceStrings.GetString("ADD_COMPUTER_FAILED"), computer);
-                        sucess = false;
+                        success = false;
                         break;
 
                     default:
-                        sucess = true;
+                        success = true;
                         break;
                 }
 
@@ -458,16 +458,16 @@ namespace DalnoVan.Service.Communication
                 DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Activities, new object[] { userName, HiddenPassword, computer, "ref out error" }, "", ex.ToString(), ex.StackTrace);
 
                 error = MessageFormat.DoFormat(ResourceStrings.GetString("ADD_COMPUTER_FAILED"), computer);
-                sucess = false;
+                success = false;
             }
 
-            return sucess;
+            return success;
         }
 
         public static bool TryChangePassword(string UserName, string Password, string NewPassword)
         {
             DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Activities, new object[] { UserName, HiddenPassword, HiddenPassword }, "");
-            bool sucess = false;
+            bool success = false;
 
             BAWebService2 service = new BAWebService2(serverUrl);
             UsernameToken token = CreateToken(UserName, Password);
@@ -479,7 +479,7 @@ namespace DalnoVan.Service.Communication
                 {
                     System.Exception exception = null;
                     if (TrySignIn(UserName, NewPassword, false, out exception))
-                        sucess = true;
+                        success = true;
                 }
 
             }
@@ -487,10 +487,10 @@ namespace DalnoVan.Service.Communication
             {
                 DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Activities, new object[] { UserName, HiddenPassword, HiddenPassword }, "", ex.ToString(), ex.StackTrace);
 
-                sucess = false;
+                success = false;
             }
 
-            return sucess;
+            return success;
         }
         #endregion
     }

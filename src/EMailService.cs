@@ -50,7 +50,7 @@ namespace DalnoVan.Service.Communication
             urlValue = url;
             // The map is rebuilt on every InitService call. Until the first call it is null, and
             // GetLanguageType() would throw on a server at or above 3.10.4.1.
-            IniitializeLanguageMapStringToEnum();
+            InitializeLanguageMapStringToEnum();
         }
 
 
@@ -59,7 +59,7 @@ namespace DalnoVan.Service.Communication
         /// Keys must match what ClientLanguageType.ToString() yields. A key that never occurs, such
         /// as "EN" when the fallback gives "EN_UK", leaves the language at LanguageType.EN.
         /// </summary>
-        private static void IniitializeLanguageMapStringToEnum()
+        private static void InitializeLanguageMapStringToEnum()
         {
             languageMapStringToEnum = new Dictionary<string, LanguageType>();
             languageMapStringToEnum.Add("DE", LanguageType.DE);
@@ -348,8 +348,8 @@ namespace DalnoVan.Service.Communication
 
         private static void SetWSEToken(BAWebService2 service, string user, string password)
         {
-            UsernameToken Token = CommunicationService.CreateToken(user, password);
-            CommunicationService.ConfigureService(service, Token);
+            UsernameToken token = CommunicationService.CreateToken(user, password);
+            CommunicationService.ConfigureService(service, token);
         }
 
         private static LanguageType GetLanguageType()

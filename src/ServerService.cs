@@ -66,7 +66,7 @@ namespace DalnoVan.Service.Communication
             {
                 webService = new BAWebService2(webServiceUrl);
 
-                UsernameToken Token = new UsernameToken("Installer", "SERVICE_PASSWORD_PLACEHOLDER", PasswordOption.SendHashed);
+                UsernameToken token = new UsernameToken("Installer", "SERVICE_PASSWORD_PLACEHOLDER", PasswordOption.SendHashed);
 
                 // Clears both lists so the token and its signature stay paired, one each.
                 if (webService.RequestSoapContext.Security.Tokens.Count > 0)
@@ -75,8 +75,8 @@ namespace DalnoVan.Service.Communication
                     webService.RequestSoapContext.Security.Elements.Clear();
                 }
 
-                webService.RequestSoapContext.Security.Tokens.Add(Token);
-                webService.RequestSoapContext.Security.Elements.Add(new MessageSignature(Token));
+                webService.RequestSoapContext.Security.Tokens.Add(token);
+                webService.RequestSoapContext.Security.Elements.Add(new MessageSignature(token));
             }
             catch (Exception ex)
             {
