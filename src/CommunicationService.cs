@@ -268,7 +268,7 @@ namespace DalnoVan.Service.Communication
         public void CreateDIMEAttachemntFromBlockData(FileBlock block)
         {
             // Create a memory stream as attachment stream
-            System.IO.MemoryStream attachmentStream = new System.IO.MemoryStream();
+            MemoryStream attachmentStream = new MemoryStream();
             if (block.Data == null)
             {
                 attachmentStream.Write(new byte[0], 0, 0);
@@ -306,22 +306,15 @@ namespace DalnoVan.Service.Communication
         public void CreateDIMEAttachemntForBatchFile(string currentPath, FileBlock checksumblock, FileBlock sourceBlock, AttachmentCollection atts)
         {
             // Create a memory stream as attachment stream
-            System.IO.MemoryStream attachmentStreamChecksum = new System.IO.MemoryStream();
-            attachmentStreamChecksum.Write(checksumblock.Data, 0, (int)checksumblock.Data.Length);
+            MemoryStream attachmentStreamChecksum = new MemoryStream();
+            attachmentStreamChecksum.Write(checksumblock.Data, 0, checksumblock.Data.Length);
             string checksumFileName = currentPath + "\\" + checksumblock.fullName;
             Attachment fileAttachmentChecksum = new Attachment(HashString(checksumFileName), ".cs", attachmentStreamChecksum);
 
-            try
-            {
-                atts.Add(fileAttachmentChecksum); 
-            }
-            catch
-            {
-                throw;
-            }
+            atts.Add(fileAttachmentChecksum);
 
-            System.IO.MemoryStream attachmentStreamSource = new System.IO.MemoryStream();
-            attachmentStreamSource.Write(sourceBlock.Data, 0, (int)sourceBlock.Data.Length);
+            MemoryStream attachmentStreamSource = new MemoryStream();
+            attachmentStreamSource.Write(sourceBlock.Data, 0, sourceBlock.Data.Length);
             string fileNameSource = string.Format("{0}\\{1}", currentPath, sourceBlock.fullName);
             Attachment fileAttachmentSource = new Attachment(HashString(fileNameSource), ".src", attachmentStreamSource);
             
@@ -386,7 +379,7 @@ namespace DalnoVan.Service.Communication
             return TrySignIn(userName, password, logFail, out exception, DiagnosticsService.GetDiagnosticsService());
         }
 
-        public static bool TrySignIn(string userName, string password, bool logFail, out Exception exception, DalnoVan.Diagnostics.Interfaces.DiagnosticsService dia)
+        public static bool TrySignIn(string userName, string password, bool logFail, out Exception exception, DiagnosticsService dia)
         {
             exception = null;
             bool success;
@@ -477,7 +470,7 @@ namespace DalnoVan.Service.Communication
             {
                 if (service.ChangePassword(Password, NewPassword) == 1)
                 {
-                    System.Exception exception = null;
+                    Exception exception;
                     if (TrySignIn(UserName, NewPassword, false, out exception))
                         success = true;
                 }
