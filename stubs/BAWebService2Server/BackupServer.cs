@@ -266,15 +266,11 @@ namespace BAWebService2Server
         }
 
         /// <summary>
-        /// Checks the token's password, sent plain or as a digest: Base64(SHA-1(nonce + created + password)).
+        /// Checks the token's password digest: Base64(SHA-1(nonce + created + password)).
         /// </summary>
         private static bool Authenticates(XmlElement token, string password)
         {
             XmlElement sent = token["Password", SecurityNamespace];
-            if (!sent.GetAttribute("Type").EndsWith("#PasswordDigest"))
-            {
-                return sent.InnerText == password;
-            }
             byte[] nonce = Convert.FromBase64String(token["Nonce", SecurityNamespace].InnerText);
             byte[] text = Encoding.UTF8.GetBytes(token["Created", UtilityNamespace].InnerText + password);
             using (SHA1 sha1 = SHA1.Create())

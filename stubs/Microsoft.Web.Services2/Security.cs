@@ -1,5 +1,5 @@
 // Stand-in for WSE 2.0's WS-Security classes, which no package registry serves. The
-// UsernameToken travels as its password option says; MessageSignature only names its token and
+// UsernameToken's password travels as a digest; MessageSignature only names its token and
 // signs nothing.
 using System.Collections.Generic;
 using Microsoft.Web.Services2.Security.Tokens;
@@ -47,7 +47,6 @@ namespace Microsoft.Web.Services2.Security.Tokens
 {
     public enum PasswordOption
     {
-        SendPlainText,
         SendHashed
     }
 
@@ -55,13 +54,11 @@ namespace Microsoft.Web.Services2.Security.Tokens
     {
         private readonly string username;
         private readonly string password;
-        private readonly PasswordOption passwordOption;
 
         public UsernameToken(string username, string password, PasswordOption passwordOption)
         {
             this.username = username;
             this.password = password;
-            this.passwordOption = passwordOption;
         }
 
         public string Username
@@ -72,11 +69,6 @@ namespace Microsoft.Web.Services2.Security.Tokens
         public string Password
         {
             get { return password; }
-        }
-
-        public PasswordOption PasswordOption
-        {
-            get { return passwordOption; }
         }
     }
 }

@@ -52,11 +52,6 @@ namespace Microsoft.Web.Services2
                 {
                     XmlElement tokenElement = AppendElement(security, "wsse:UsernameToken", SecurityNamespace, null);
                     AppendElement(tokenElement, "wsse:Username", SecurityNamespace, token.Username);
-                    if (token.PasswordOption == PasswordOption.SendPlainText)
-                    {
-                        AppendElement(tokenElement, "wsse:Password", SecurityNamespace, token.Password);
-                        continue;
-                    }
                     // SendHashed: the password travels as Base64(SHA-1(nonce + created + password)).
                     byte[] nonce = new byte[16];
                     RandomNumberGenerator.Create().GetBytes(nonce);
